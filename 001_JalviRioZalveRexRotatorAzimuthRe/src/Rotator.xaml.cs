@@ -107,7 +107,7 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
                             // The first reading lies above the second, so the first segment
                             // crosses 360 and its To is raised by 360.
                             corrs.Add(new CorrPair { Start = 0, From = tab[index], To = 360 + tab[index + 1] });
-                            corrs.Add(new CorrPair { Start = (int)(singleSector * (tab.Length - 1)) - 360, From = tab[index] - 360, To = tab[index + 1] });
+                            corrs.Add(new CorrPair { Start = -360, From = tab[index] - 360, To = tab[index + 1] });
                             corrs.Add(new CorrPair { Start = (int)(singleSector * (tab.Length - 1)), From = tab.Last(), To = tab[index] });
                         }
                         else
