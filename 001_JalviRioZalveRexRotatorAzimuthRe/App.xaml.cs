@@ -1,0 +1,9 @@
+namespace JalviRio.ZalveRex.Rotator.AzimuthReader
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App
+    {
+    }
+}

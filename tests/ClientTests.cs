@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace JalviRio.ZalveRex.Rotator.AzimuthReader.Client.Tests {
+    public class ClientTests {
+        // Every wait is bounded, so that a broken job fails instead of hanging
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+
+        /// <summary>
+        /// Attaches handlers to the client as Rotator does, recording each event in order
+        /// </summary>
+        private static BlockingCollection<string> Events(Client client) {
+            var events = new BlockingCollection<string>();
+            client.OnConnected += (sender, e) => events.Add("connected");
+            client.OnAzimuthChanged += (sender, e) => events.Add(((short)sender).ToString());
+            client.OnDisconnected += (sender, e) => events.Add("disconnected");
+            return events;
+        }
+
+        private static string Next(BlockingCollection<string> events) {
+            Assert.True(events.TryTake(out var next, Wait), "no event in time");
+            return next;
+        }
+
+        [Fact]
+        public void ReadsAzimuthFromSensorUntilDisconnected() {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/app pty,raw,echo=0,link={dir}/sensor");
+            try {
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(dir + "/app") && File.Exists(dir + "/sensor"), Wait));
+                using var sensor = new AzimuthSensor.Sensor(dir + "/sensor", 300);
+                var client = new Client(dir + "/app");
+                var events = Events(client);
+                client.Connect();
+
+                Assert.Equal("connected", Next(events));
+                // 300 is 0x012C, so a reading in the wrong byte order shows here
+                Assert.Equal("300", Next(events));
+                sensor.Azimuth = 44;
+                string next;
+                while ((next = Next(events)) == "300") { }
+                Assert.Equal("44", next);
+                client.Disconnect();
+                while ((next = Next(events)) == "44") { }
+                Assert.Equal("disconnected", next);
+            } finally {
+                socat.Kill();
+                socat.WaitForExit();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ConnectToMissingPortRaisesOnlyDisconnected() {
+            var client = new Client("/dev/no-such-port");
+            var events = Events(client);
+            client.Connect();
+
+            Assert.Equal("disconnected", Next(events));
+            Assert.Empty(events);
+        }
+    }
+}
