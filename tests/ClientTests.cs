@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Threading;
 using Xunit;
 
@@ -26,14 +27,27 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader.Client.Tests {
             return next;
         }
 
-        [Fact]
-        public void ReadsAzimuthFromSensorUntilDisconnected() {
+        /// <summary>
+        /// Joins two pseudo-terminals through socat and runs the test with the app's and the sensor's port
+        /// </summary>
+        private static void WithPortPair(Action<string, string> test) {
             var dir = Directory.CreateTempSubdirectory().FullName;
             var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/app pty,raw,echo=0,link={dir}/sensor");
             try {
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(dir + "/app") && File.Exists(dir + "/sensor"), Wait));
-                using var sensor = new AzimuthSensor.Sensor(dir + "/sensor", 300);
-                var client = new Client(dir + "/app");
+                test(dir + "/app", dir + "/sensor");
+            } finally {
+                socat.Kill();
+                socat.WaitForExit();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ReadsAzimuthFromSensorUntilDisconnected() {
+            WithPortPair((app, sensorPort) => {
+                using var sensor = new AzimuthSensor.Sensor(sensorPort, 300);
+                var client = new Client(app);
                 var events = Events(client);
                 client.Connect();
 
@@ -47,11 +61,28 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader.Client.Tests {
                 client.Disconnect();
                 while ((next = Next(events)) == "44") { }
                 Assert.Equal("disconnected", next);
-            } finally {
-                socat.Kill();
-                socat.WaitForExit();
-                Directory.Delete(dir, true);
-            }
+            });
+        }
+
+        [Fact]
+        public void ReadsAzimuthArrivingInTwoPieces() {
+            WithPortPair((app, sensorPort) => {
+                using var sensor = new SerialPort(sensorPort, 4800, Parity.None, 8, StopBits.One) { ReadTimeout = 5000 };
+                sensor.Open();
+                var client = new Client(app);
+                var events = Events(client);
+                client.Connect();
+
+                Assert.Equal("connected", Next(events));
+                Assert.Equal(63, sensor.ReadByte());
+                // The reply 63, 0x01, 0x2C, 0 (300) is cut after its first azimuth byte
+                sensor.Write(new byte[] { 63, 0x01 }, 0, 2);
+                Thread.Sleep(300);
+                sensor.Write(new byte[] { 0x2C, 0 }, 0, 2);
+                Assert.Equal("300", Next(events));
+                client.Disconnect();
+                Assert.Equal("disconnected", Next(events));
+            });
         }
 
         [Fact]

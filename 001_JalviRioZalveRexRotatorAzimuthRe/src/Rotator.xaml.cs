@@ -87,8 +87,8 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
             var singleSector = CompCount == 4 ? 90M : 45M;
 
             var corrs = new List<CorrPair>();
-            // At least two references are needed. The segments that cross 360 are built only in
-            // the index 0 pass.
+            // At least two references are needed. The segments from the last reading to the first
+            // are built only in the index 0 pass.
             for (var index = 0; index < tab.Length - 1; index++)
             {
                 if (index == 0)
@@ -113,16 +113,24 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
                         else
                         {
                             corrs.Add(new CorrPair { Start = 0, From = tab[index], To = tab[index + 1] });
-                            // A copy of the last segment shifted down by 360 covers raw values
-                            // below the first reading. Example with table 10, 100, 190, 280: raw 5
-                            // falls in -80..10, giving -90 + 85 = -5, which becomes 355.
-                            corrs.Add(new CorrPair { Start = (int)(singleSector * (tab.Length - 1)) - 360, From = tab.Last() - 360, To = tab[index] });
-                            corrs.Add(new CorrPair { Start = (int)(singleSector * (tab.Length - 1)), From = tab.Last(), To = 360 + tab[index] });
+                            // When the last reading lies above the first, the last segment crosses
+                            // 360 and a copy of it shifted down by 360 covers raw values below the
+                            // first reading. Example with table 10, 100, 190, 280: raw 5 falls in
+                            // -80..10, giving -90 + 85 = -5, which becomes 355. Otherwise the
+                            // crossing lies between two later readings, the last segment ends at
+                            // the first reading and its copy lies below 0, where no reading falls.
+                            var wrap = tab.Last() > tab[index] ? 360 : 0;
+                            corrs.Add(new CorrPair { Start = (int)(singleSector * (tab.Length - 1)) - 360, From = tab.Last() - 360, To = tab[index] - 360 + wrap });
+                            corrs.Add(new CorrPair { Start = (int)(singleSector * (tab.Length - 1)), From = tab.Last(), To = wrap + tab[index] });
                         }
                 }
                 else
                 {
-                    corrs.Add(new CorrPair { Start = (int)(singleSector * index), From = tab[index], To = tab[index + 1] });
+                    // A segment that crosses 360 has its To raised by 360, and a copy shifted down
+                    // by 360 covers the raw values below its To.
+                    if (tab[index] > tab[index + 1])
+                        corrs.Add(new CorrPair { Start = (int)(singleSector * index) - 360, From = tab[index] - 360, To = tab[index + 1] });
+                    corrs.Add(new CorrPair { Start = (int)(singleSector * index), From = tab[index], To = (tab[index] > tab[index + 1] ? 360 : 0) + tab[index + 1] });
                 }
             }
 

@@ -68,8 +68,8 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader.Client {
                                 case 63:
                                     byte[] bts = new byte[3];
                                     // Read may return fewer than 3 bytes if they have not all
-                                    // arrived yet, and the count is not checked.
-                                    Port.Read(bts, 0, 3);
+                                    // arrived yet, so it is repeated until all 3 are in.
+                                    for (int n = 0; n < 3; n += Port.Read(bts, n, 3 - n)) { }
                                     // Reverses the 3 bytes and reads the two at index 1, so on a
                                     // little-endian machine this is the first two received bytes
                                     // as a big-endian value. Example: 0x01 0x68 x gives 0x0168 =
