@@ -128,9 +128,10 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
                 {
                     // A segment that crosses 360 has its To raised by 360, and a copy shifted down
                     // by 360 covers the raw values below its To.
-                    if (tab[index] > tab[index + 1])
+                    var wrap = tab[index] > tab[index + 1] ? 360 : 0;
+                    if (wrap > 0)
                         corrs.Add(new CorrPair { Start = (int)(singleSector * index) - 360, From = tab[index] - 360, To = tab[index + 1] });
-                    corrs.Add(new CorrPair { Start = (int)(singleSector * index), From = tab[index], To = (tab[index] > tab[index + 1] ? 360 : 0) + tab[index + 1] });
+                    corrs.Add(new CorrPair { Start = (int)(singleSector * index), From = tab[index], To = wrap + tab[index + 1] });
                 }
             }
 
