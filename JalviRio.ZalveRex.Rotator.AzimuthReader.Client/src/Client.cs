@@ -108,7 +108,7 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader.Client {
                     case 1:
                         // The azimuth is passed as the event sender, so handlers must cast sender
                         // to short.
-                        OnAzimuthChanged?.Invoke((short)e.UserState, new EventArgs());
+                        OnAzimuthChanged?.Invoke(e.UserState, new EventArgs());
                         break;
                 }
             }

@@ -104,10 +104,8 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
                 // Text that is not an integer stores the box's default angle from Tag, not its
                 // previous value.
                 var originalValue = int.Parse((string)txbx.Tag);
-                int val = originalValue;
-                var result = int.TryParse(txbx.Text, out val);
                 var textBoxes = correctionGrid.Children.OfType<TextBox>().ToList();
-                CompTable[textBoxes.IndexOf(txbx)] = result ? val : originalValue;
+                CompTable[textBoxes.IndexOf(txbx)] = int.TryParse(txbx.Text, out var val) ? val : originalValue;
             }
         }
 

@@ -60,10 +60,7 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
         {
             rotatorDial.Visibility = System.Windows.Visibility.Visible;
             if (CompEnabled)
-            {
-                var com = Compensate((short)sender);
-                rotatorDial.SetAzimuth(com);
-            }
+                rotatorDial.SetAzimuth(Compensate((short)sender));
             else
                 rotatorDial.SetAzimuth((short)sender);
         }
@@ -93,8 +90,7 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
             {
                 if (index == 0)
                 {
-                    var first = tab[index];
-                    if (first == 0)
+                    if (tab[index] == 0)
                     {
                         // When the first reference reads 0, the last segment runs from the last
                         // reading up to 360.
@@ -102,7 +98,7 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
                         corrs.Add(new CorrPair { Start = (int)(singleSector * (tab.Length - 1)), From = tab.Last(), To = 360 });
                     }
                     else
-                        if (first > tab[index + 1])
+                        if (tab[index] > tab[index + 1])
                         {
                             // The first reading lies above the second, so the first segment
                             // crosses 360 and its To is raised by 360.
