@@ -73,14 +73,14 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader
         /// </summary>
         private short Compensate(short azimuth)
         {
-            var snList = new List<int>();
+            var references = new List<int>();
             // With 4 positions this takes entries 0, 2, 4 and 6, which are the 0, 90, 180 and 270
             // degree references.
             for (var index = 0; index < CompTable.Length; index += CompCount == 8 ? 1 : 2)
             {
-                snList.Add(CompTable[index]);
+                references.Add(CompTable[index]);
             }
-            var tab = snList.ToArray();
+            var tab = references.ToArray();
             var singleSector = CompCount == 4 ? 90M : 45M;
 
             var corrs = new List<CorrPair>();
