@@ -67,7 +67,7 @@ namespace JalviRio.ZalveRex.Rotator.AzimuthReader.Client.Tests {
         [Fact]
         public void ReadsAzimuthArrivingInTwoPieces() {
             WithPortPair((app, sensorPort) => {
-                using var sensor = new SerialPort(sensorPort, 4800, Parity.None, 8, StopBits.One) { ReadTimeout = 5000 };
+                using var sensor = new SerialPort(sensorPort, 4800, Parity.None, 8, StopBits.One) { ReadTimeout = (int)Wait.TotalMilliseconds };
                 sensor.Open();
                 var client = new Client(app);
                 var events = Events(client);
